@@ -1,4 +1,3 @@
-using AbpExt.BranchAuthority.Entities;
 using Melteria.RequestsPortal.Args;
 using Melteria.RequestsPortal.ApprovalRequests.Events;
 using Melteria.RequestsPortal.Enums;

@@ -1,6 +1,6 @@
 using Melteria.Masterdata.Enums;
+using Melteria.RequestsPortal.Args;
 using Melteria.RequestsPortal.Enums;
-using Melteria.Shared.ValueObjects;
 using Volo.Abp.Auditing;
 using Volo.Abp.Domain.Values;
 
@@ -18,6 +18,20 @@ namespace Melteria.RequestsPortal.Requests
         public DateTime CreationTime { get; internal set; }
 
         private RequestLogValueObject() { }
+
+        public static RequestLogValueObject Create(CreateRequestLogArgs args)
+        {
+            return new RequestLogValueObject
+            {
+                RequestId = args.RequestId,
+                Status = args.Status,
+                Action = args.Action,
+                ActionDescription = args.ActionDescription,
+                CreatorId = args.CreatorId,
+                CreatorName = args.CreatorName,
+                CreationTime = args.CreationTime
+            };
+        }
 
         /// <summary>
         /// Equality uses only RequestId, Status, Action and CreationTime. Two entries differing

@@ -17,7 +17,7 @@ public class UserValueObject : ValueObject
 
     private UserValueObject() { }
 
-    public static UserValueObject Create(Guid id, string name, string code, string role, bool isVip)
+    public static UserValueObject Create(Guid id, string name, string code = "", string role = "", bool isVip = false)
     {
         return new UserValueObject
         {

@@ -1,0 +1,7 @@
+namespace Melteria.RequestsPortal.Enums;
+
+public enum ApprovalVisitTypeEnum
+{
+    Inpatient,
+    Outpatient
+}

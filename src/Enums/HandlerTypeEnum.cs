@@ -1,0 +1,5 @@
+namespace Melteria.RequestsPortal.Enums;
+
+public enum HandlerTypeEnum
+{
+}

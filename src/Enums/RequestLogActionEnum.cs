@@ -1,0 +1,8 @@
+namespace Melteria.RequestsPortal.Enums;
+
+public enum RequestLogActionEnum
+{
+    NewOpenedRequest,
+    Closed,
+    ReOpened
+}

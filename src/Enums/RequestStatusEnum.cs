@@ -1,0 +1,11 @@
+namespace Melteria.RequestsPortal.Enums;
+
+public enum RequestStatusEnum
+{
+    New,
+    InReview,
+    InPogress,
+    Solved,
+    Closed,
+    Escalated
+}

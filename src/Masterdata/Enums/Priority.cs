@@ -1,0 +1,9 @@
+namespace Melteria.Masterdata.Enums;
+
+public enum Priority
+{
+    Low,
+    Medium,
+    High,
+    Urgent
+}

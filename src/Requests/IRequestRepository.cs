@@ -1,0 +1,7 @@
+using Volo.Abp.Domain.Repositories;
+
+namespace Melteria.RequestsPortal.Requests;
+
+public interface IRequestRepository : IRepository<RequestEntity, Guid>
+{
+}
