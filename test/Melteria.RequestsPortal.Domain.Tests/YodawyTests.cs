@@ -1,3 +1,5 @@
+using System.Net;
+using System.Net.Sockets;
 using Melteria.RequestsPortal.Enums;
 using Melteria.RequestsPortal.ProviderConnectors;
 using Melteria.RequestsPortal.ProviderConnectors.Polling;
@@ -149,6 +151,27 @@ public class YodawyTests : IClassFixture<PortalApplication>, IClassFixture<Yodaw
         Assert.True(result.Succeeded, result.Error);
         Assert.Equal(ProviderApprovalDecision.Rejected, result.Decision);
         Assert.True(session.LastLoginUtc > firstLogin);
+    }
+
+    [Fact]
+    public async Task A_portal_that_does_not_answer_within_the_timeout_fails_the_lookup()
+    {
+        var silent = new TcpListener(IPAddress.Loopback, 0);
+        silent.Start();
+        try
+        {
+            var lookup = Lookup("CARD-100");
+            lookup.PortalUrl = $"http://yodawy.localhost:{((IPEndPoint)silent.LocalEndpoint).Port}/nova";
+
+            var result = await GetAsync(lookup);
+
+            Assert.False(result.Succeeded);
+            Assert.StartsWith("Exception", result.Error);
+        }
+        finally
+        {
+            silent.Stop();
+        }
     }
 
     private static PendingApprovalItem Item(string card) => new() { RequestId = Guid.NewGuid(), CardNumber = card };

@@ -189,7 +189,7 @@ public class YodawyApprovalConnector : IProviderApprovalConnector, ITransientDep
                 _ => ProviderApprovalLookupResult.Fail(outcome.Error)
             };
         }
-        catch (OperationCanceledException)
+        catch (OperationCanceledException) when (cancellationToken.IsCancellationRequested)
         {
             throw;
         }
