@@ -962,9 +962,9 @@ public class ApprovalRequestEntity : FullAuditedAggregateRoot<Guid>, IMultiTenan
     /// </summary>
     public bool RequiresFollowUp()
     {
-        // Only Pending requests that already have a SubmissionDate can need follow-up. Submitted
-        // or later requests never do.
-        if (!SubmissionDate.HasValue || Status != ApprovalStatusEnum.Pending)
+        // Only Pending or Submitted requests that already have a SubmissionDate can need
+        // follow-up. Decided or later requests never do.
+        if (!SubmissionDate.HasValue || (Status != ApprovalStatusEnum.Pending && Status != ApprovalStatusEnum.Submitted))
         {
             return false;
         }

@@ -260,7 +260,7 @@ public class ApprovalRequestTests : IClassFixture<PortalApplication>
         request.UpdateSubmissionDate(DateTime.UtcNow.AddDays(-8).AddMinutes(-1));
         Assert.True(request.RequiresFollowUp());
         request.SubmitForApproval(Guid.NewGuid(), "n", DateTime.UtcNow.AddDays(-9));
-        Assert.False(request.RequiresFollowUp());
+        Assert.True(request.RequiresFollowUp());
     }
 
     [Fact]
