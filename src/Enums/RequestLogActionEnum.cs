@@ -4,5 +4,7 @@ public enum RequestLogActionEnum
 {
     NewOpenedRequest,
     Closed,
-    ReOpened
+    ReOpened,
+    Solved,
+    InProgress
 }

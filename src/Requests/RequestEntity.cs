@@ -46,7 +46,7 @@ public class RequestEntity : FullAuditedAggregateRoot<Guid>, IMultiTenant
             Rating = args.Rating,
             RatingComment = args.RatingComment,
             RequestHandlers = args.RequestHandlers?.Select(x => HandlerValueObject.Create(x.RequestId, x.HandlerId, x.Name, x.Type, x.HandlerName)).ToList(),
-            AttachedFiles = args.AttachedFiles?.Select(x => RequestAttachmentFileValueObject.Create(args.Id, x.Id, x.Name)).ToList(),
+            AttachedFiles = args.AttachedFiles?.Select(x => RequestAttachmentFileValueObject.Create(args.Id, x.Id, x.Name)).ToList() ?? [],
             ClosingDate = args.ClosingDate
         };
         request.AddLog(
@@ -84,7 +84,7 @@ public class RequestEntity : FullAuditedAggregateRoot<Guid>, IMultiTenant
             EscalatedTo= EscalateValueObject.Create(args.esclationValueObjectArgs.Id, args.esclationValueObjectArgs.Name, args.esclationValueObjectArgs.Type),
             RatingComment = args.RatingComment,
             RequestHandlers = args.RequestHandlers?.Select(x => HandlerValueObject.Create(x.RequestId, x.HandlerId, x.Name, x.Type, x.HandlerName)).ToList(),
-            AttachedFiles = args.AttachedFiles?.Select(x => RequestAttachmentFileValueObject.Create(args.Id, x.Id, x.Name)).ToList(),
+            AttachedFiles = args.AttachedFiles?.Select(x => RequestAttachmentFileValueObject.Create(args.Id, x.Id, x.Name)).ToList() ?? [],
             ClosingDate= args.ClosingDate
          };
         request.AddLog(

@@ -155,7 +155,7 @@ public class RequestManager : DomainService, IRequestManager, ITransientDependen
         // before.
         entity.AttachedFiles = input.AttachedFiles?.Select(x =>
            RequestAttachmentFileValueObject.Create(entity.Id, x.Id, x.Name)
-           ).ToList();
+           ).ToList() ?? [];
 
         var updatedEntity = await Repository.UpdateAsync(entity);
         return Result.Ok(updatedEntity);
@@ -179,7 +179,7 @@ public class RequestManager : DomainService, IRequestManager, ITransientDependen
         entity.RequestHandlers = input.RequestHandlers?.Select(x => HandlerValueObject.Create(x.RequestId, x.HandlerId, x.Name, x.Type, x.HandlerName)).ToList();
         entity.AttachedFiles = input.AttachedFiles?.Select(x =>
            RequestAttachmentFileValueObject.Create(entity.Id, x.Id, x.Name)
-           ).ToList();
+           ).ToList() ?? [];
 
         var updatedEntity = await Repository.UpdateAsync(entity);
         return Result.Ok(updatedEntity);
@@ -214,9 +214,8 @@ public class RequestManager : DomainService, IRequestManager, ITransientDependen
 
     public async Task<Result<RequestEntity>> ReOpenedRequest(RequestEntity entity, Guid? ModefiedBy)
     {
-        // ClosingDate is set to the current time here and in every other status, priority and
-        // rating change, not only when a request is closed.
-        entity.ClosingDate = DateTime.UtcNow;
+        // A reopened request is open again, so it has no closing date.
+        entity.ClosingDate = null;
         entity.Status = RequestStatusEnum.InReview;
         entity.LastModificationTime = DateTime.UtcNow;
         entity.LastModifierId = ModefiedBy;
@@ -237,7 +236,6 @@ public class RequestManager : DomainService, IRequestManager, ITransientDependen
 
     public async Task<Result<RequestEntity>> ChangePriorityRequest(RequestEntity entity, Priority Priority, Guid? ModefiedBy)
     {
-        entity.ClosingDate = DateTime.UtcNow;
         entity.Priority = Priority;
         entity.LastModificationTime = DateTime.UtcNow;
         entity.LastModifierId = ModefiedBy;
@@ -343,7 +341,7 @@ public class RequestManager : DomainService, IRequestManager, ITransientDependen
             CreatorId = entity.Requester.Id,
             CreatorName = entity.Requester.Name,
             CreationTime = DateTime.UtcNow,
-            Action = RequestLogActionEnum.ReOpened,
+            Action = RequestLogActionEnum.Solved,
             ActionDescription = "Request solved"
         }
         ));
@@ -353,7 +351,6 @@ public class RequestManager : DomainService, IRequestManager, ITransientDependen
     
     public async Task<Result<RequestEntity>> RateCommentRequest(RequestEntity entity, Rating rate,string comment, Guid? ModefiedBy)
     {
-        entity.ClosingDate = DateTime.UtcNow;
         entity.Rating = rate;
         entity.LastModificationTime = DateTime.UtcNow;
         entity.LastModifierId = ModefiedBy;
@@ -364,7 +361,7 @@ public class RequestManager : DomainService, IRequestManager, ITransientDependen
     
     public async Task<Result<RequestEntity>> InProgressRequest(RequestEntity entity, Guid? ModefiedBy)
     {
-        entity.ClosingDate = DateTime.UtcNow;
+        entity.ClosingDate = null;
         entity.Status = RequestStatusEnum.InPogress;
         entity.LastModificationTime = DateTime.UtcNow;
         entity.LastModifierId = ModefiedBy;
@@ -375,7 +372,7 @@ public class RequestManager : DomainService, IRequestManager, ITransientDependen
             CreatorId = entity.Requester.Id,
             CreatorName = entity.Requester.Name,
             CreationTime = DateTime.UtcNow,
-            Action = RequestLogActionEnum.ReOpened,
+            Action = RequestLogActionEnum.InProgress,
             ActionDescription = "Request inprogress"
         }
         ));

@@ -146,6 +146,7 @@ public class RequestTests : IClassFixture<PortalApplication>
         Assert.Equal(modifier, request.LastModifierId);
         Assert.NotNull(request.ClosingDate);
         Assert.Equal(RequestStatusEnum.InReview, (await _manager.ReOpenedRequest(request, modifier)).Value.Status);
+        Assert.Null(request.ClosingDate);
         Assert.Equal(RequestStatusEnum.Solved, (await _manager.SolvedRequest(request, modifier)).Value.Status);
         Assert.Equal(RequestStatusEnum.InPogress, (await _manager.InProgressRequest(request, modifier)).Value.Status);
 
@@ -157,6 +158,7 @@ public class RequestTests : IClassFixture<PortalApplication>
         Assert.Equal((Priority.Urgent, (Rating?)(Rating)5, "Quick fix", "Regional IT"),
             (stored.Priority, stored.Rating, stored.RatingComment, stored.EscalatedTo!.Name));
         Assert.Equal(RequestStatusEnum.InPogress, stored.Status);
+        Assert.Null(stored.ClosingDate);
 
         var logs = await _manager.GetRequestLogs(request.Id);
         Assert.Equal(
@@ -165,6 +167,9 @@ public class RequestTests : IClassFixture<PortalApplication>
         Assert.Equal(
             ["Request created", "Request closed", "Request reopened", "Request solved", "Request inprogress"],
             logs.Select(l => l.ActionDescription));
+        Assert.Equal(
+            [RequestLogActionEnum.NewOpenedRequest, RequestLogActionEnum.Closed, RequestLogActionEnum.ReOpened, RequestLogActionEnum.Solved, RequestLogActionEnum.InProgress],
+            logs.Select(l => l.Action));
         Assert.All(logs, l => Assert.Equal(RequesterId, l.CreatorId));
     }
 
@@ -186,8 +191,9 @@ public class RequestTests : IClassFixture<PortalApplication>
         Assert.Equal((string.Empty, Guid.Empty), (blanked.FileName, blanked.FileId));
 
         var bare = Args<CreateRequestArgs>(Guid.NewGuid());
-        bare.AttachedFiles = [];
+        bare.AttachedFiles = null;
         await CreateAsync(bare);
+        Assert.Empty(await _manager.GetRequestAttachments(bare.Id));
         Assert.False(await _manager.RemoveAttachmentsValueObjectAsync(bare.Id));
     }
 }
