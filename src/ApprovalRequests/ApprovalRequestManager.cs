@@ -37,7 +37,7 @@ public class ApprovalRequestManager : DomainService, IApprovalRequestManager
 
         // Errors are collected rather than returned early, so one call reports every broken rule
         // at once.
-        var validationErrors = new System.Collections.Generic.List<string>();
+        var validationErrors = new List<string>();
 
         // Validate Patient ID format (alphanumeric, 2-30 characters)
         if (!IsValidPatientId(args.PatientId))

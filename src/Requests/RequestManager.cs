@@ -128,7 +128,7 @@ public class RequestManager : DomainService, IRequestManager, ITransientDependen
         }
         catch (Exception e)
         {
-            return (Result<RequestEntity>)Result.Fail(e.Message);
+            return Result.Fail(e.Message);
         }
     }
 
@@ -320,7 +320,7 @@ public class RequestManager : DomainService, IRequestManager, ITransientDependen
             // AddComment. If another comment with a later time is stored at the same moment, that
             // one is returned instead.
             var addedComment = entity.Comments.OrderByDescending(c => c.CreationTime).FirstOrDefault();
-            return Result.Ok((CommentValueObject?)addedComment);
+            return Result.Ok(addedComment);
         }
         catch (Exception e)
         {

@@ -636,7 +636,7 @@ public class YodawyApprovalConnector : IProviderApprovalConnector, ITransientDep
         // Only a 3xx whose Location points at the Nova login page counts as logged out; any other
         // redirect falls through to the IsSuccessStatusCode check and is reported as a plain
         // failure, not retried.
-        if ((int)status is >= 300 and < 400 && location is not null && location.Contains("/nova/login", StringComparison.OrdinalIgnoreCase))
+        if (status is >= 300 and < 400 && location is not null && location.Contains("/nova/login", StringComparison.OrdinalIgnoreCase))
             return true;
 
         // Laravel serves the Nova login view as the 200 body for an unauthenticated /nova/* request.
