@@ -62,10 +62,10 @@ public class RequestManager : DomainService, IRequestManager, ITransientDependen
 
     public async Task<Result> DeleteAsync(Guid id)
     {
-        var isValid = await Repository.AnyAsync(a => a.Id == id);
+        var exists = await Repository.AnyAsync(a => a.Id == id);
         // The existence check comes first so a missing id gives a localized error code 411 and not
         // an exception from the repository.
-        if (!isValid) return Result.Fail(Localizer["ErrorCode:RequestsPortal:411", "Request ", id]);
+        if (!exists) return Result.Fail(Localizer["ErrorCode:RequestsPortal:411", "Request ", id]);
         await Repository.DeleteAsync(id);
         return Result.Ok();
     }
